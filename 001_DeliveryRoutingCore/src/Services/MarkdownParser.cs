@@ -39,7 +39,7 @@ public static class MarkdownParser
         ArgumentNullException.ThrowIfNull(markdown);
         // CRLF is replaced before lone CR, so a Windows line ending yields one break, not two.
         var normalized = markdown
-            .Replace("\r\n", "\n", StringComparison.Ordinal)
+            .Replace("\r\n", "\n")
             .Replace('\r', '\n');
         var lines = normalized.Split('\n');
         var blocks = new List<MarkdownBlock>();

@@ -284,7 +284,7 @@ public sealed partial class RoutePlanner : IRoutePlanner
             var segmentStops = stops.GetRange(startIndex, count);
             // With three or fewer stops there is at most one intermediate waypoint, so there is
             // nothing to reorder.
-            var request = new SegmentRequest(segmentStops, options, OptimizeOrder: optimizeNatively && count > 3);
+            var request = new SegmentRequest(segmentStops, options, OptimizeIntermediates: optimizeNatively && count > 3);
 
             var segment = await routing.CalculateSegmentAsync(request, cancellationToken).ConfigureAwait(false);
             var segmentOrder = ApplyOrder(segment, segmentStops, routing.Provider);
