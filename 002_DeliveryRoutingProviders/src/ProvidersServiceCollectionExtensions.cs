@@ -1,8 +1,10 @@
 using DeliveryRouting.Core.Abstractions;
 using DeliveryRouting.Providers.Apple;
 using DeliveryRouting.Providers.AzureMaps;
+using DeliveryRouting.Providers.Common;
 using DeliveryRouting.Providers.Google;
 using DeliveryRouting.Providers.MapQuest;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Polly;
@@ -60,6 +62,8 @@ public static class ProvidersServiceCollectionExtensions
             client.Timeout = Timeout.InfiniteTimeSpan;
         })
         .RemoveAllLoggers()
+        // Sends the requests to the Providers:Endpoint host when that setting is not empty.
+        .AddHttpMessageHandler(provider => new ProviderEndpointHandler(provider.GetService<IConfiguration>()))
         .AddStandardResilienceHandler(ConfigureResilience);
     }
 

@@ -24,7 +24,7 @@ public sealed class AppleMapRenderer : IMapRenderer
         _tokens = tokens;
     }
 
-    public MapProvider Provider => MapProvider.AppleMaps;
+    public MapProvider Provider => MapProvider.Apple;
 
     public Task<string> RenderAsync(MapViewModel model, CancellationToken cancellationToken)
     {

@@ -40,12 +40,12 @@ public sealed class AppleRoutingProvider : IRoutingProvider
     private const int LegConcurrency = 4;
 
     private static readonly ProviderCapabilities DefaultCapabilities = new(
-        MaxStops: 1000,
-        SupportsFareEstimation: false,
+        MaxStopsPerRequest: 1000,
+        SupportsWaypointOptimization: false,
         SupportsAvoidTolls: true,
-        SupportsDepartureTime: false,
-        GeocodeResults: false,
-        OptimizeWaypointOrder: false);
+        SupportsAvoidHighways: false,
+        SupportsAvoidFerries: false,
+        SupportsTraffic: false);
 
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly IAppleTokenService _tokens;
@@ -64,7 +64,7 @@ public sealed class AppleRoutingProvider : IRoutingProvider
         _logger = logger;
     }
 
-    public MapProvider Provider => MapProvider.AppleMaps;
+    public MapProvider Provider => MapProvider.Apple;
 
     public string DisplayName => "Apple Maps";
 
@@ -162,7 +162,7 @@ public sealed class AppleRoutingProvider : IRoutingProvider
         {
             throw new RoutingException(
                 "Apple Maps could not find a driving route between these stops.",
-                MapProvider.AppleMaps);
+                MapProvider.Apple);
         }
 
         // Steps and step paths are top-level arrays; the route refers to them by index.
@@ -203,7 +203,8 @@ public sealed class AppleRoutingProvider : IRoutingProvider
                     Instruction: string.IsNullOrWhiteSpace(instructions) ? "Continue" : instructions,
                     DistanceMeters: distance,
                     Duration: TimeSpan.FromSeconds(step.Value.Prop("durationSeconds").AsDouble()),
-                    Location: stepPoints.Count > 0 ? stepPoints[0] : null));
+                    Location: stepPoints.Count > 0 ? stepPoints[0] : null,
+                    Maneuver: null));
             }
         }
 
@@ -218,8 +219,8 @@ public sealed class AppleRoutingProvider : IRoutingProvider
             DistanceMeters: route.Prop("distanceMeters").AsDouble(),
             Duration: TimeSpan.FromSeconds(route.Prop("durationSeconds").AsDouble()),
             Steps: leaderSteps,
-            From: origin,
-            To: destination);
+            Start: origin,
+            End: destination);
 
         return new LegResult(leg, path);
     }

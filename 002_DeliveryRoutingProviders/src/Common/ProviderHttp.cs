@@ -36,7 +36,7 @@ internal static class ProviderHttp
         {
             throw new RoutingException(
                 $"Could not reach {Name(provider)}. Check your internet connection. ({ex.Message})",
-                provider, ex.StatusCode, ex);
+                provider, null, ex);
         }
         catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
         {
@@ -116,7 +116,7 @@ internal static class ProviderHttp
         {
             MapProvider.Google => "Google Maps",
             MapProvider.AzureMaps => "Azure Maps",
-            MapProvider.AppleMaps => "Apple Maps",
+            MapProvider.Apple => "Apple Maps",
             _ => provider.ToString(),
         };
     }

@@ -16,7 +16,7 @@ public sealed class AppOptions
     /// <summary>
     /// Provider selected at startup.
     /// </summary>
-    public MapProvider DefaultProvider { get; set; } = MapProvider.GoogleMaps;
+    public MapProvider DefaultProvider { get; set; } = MapProvider.Google;
 
     /// <summary>
     /// Unit system selected at startup.
