@@ -188,7 +188,7 @@ public sealed class DirectionsPrintDocument : PrintDocument
     private List<LayoutItem> LayoutPlainText(Graphics graphics, float width)
     {
         List<LayoutItem> items = [];
-        string[] lines = _content.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+        string[] lines = _content.Replace("\r\n", "\n").Split('\n');
         int last = lines.Length;
         // Trailing blank lines are dropped so they cannot push an empty page onto the end.
         while (last > 0 && lines[last - 1].Length == 0)
@@ -213,7 +213,7 @@ public sealed class DirectionsPrintDocument : PrintDocument
                 indent = number.Length;
             }
             float continuation = Measure(graphics, new string(' ', indent), _monoFont);
-            items.AddRange(WrapToItems(graphics, [new MarkdownRun(line, MarkdownStyle.Plain)],
+            items.AddRange(WrapToItems(graphics, [new MarkdownRun(line, MarkdownStyle.None)],
                 _monoFont, Brushes.Black, width, 0f, continuation));
         }
         return items;
@@ -542,7 +542,7 @@ public sealed class DirectionsPrintDocument : PrintDocument
 
     private Font StyledFont(Font baseFont, MarkdownStyle style)
     {
-        if (style == MarkdownStyle.Plain)
+        if (style == MarkdownStyle.None)
         {
             return baseFont;
         }

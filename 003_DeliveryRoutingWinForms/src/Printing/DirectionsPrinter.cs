@@ -45,7 +45,7 @@ public sealed class DirectionsPrinter : IDirectionsPrinter
         }
 
         using var document = CreateDocument(job);
-        using var dialog = new PrintDialog { Document = document, UseEXDialog = true, AllowSomePages = true, AllowSelection = false, AllowCurrentPage = false };
+        using var dialog = new PrintDialog { Document = document, UseEXDialog = true, AllowSomePages = true, AllowSelection = false };
 
         // Reset before the dialog opens, so a range or print-to-file flag left by an earlier call
         // is not offered again. The operator can still pick a range in the dialog.

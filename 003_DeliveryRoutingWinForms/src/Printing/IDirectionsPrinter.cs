@@ -1,6 +1,5 @@
 using System.Drawing.Printing;
 using System.Windows.Forms;
-using DeliveryRouting.Core.Modules.Printing.Models;
 using Microsoft.Extensions.Options;
 
 namespace DeliveryRouting.WinForms.Printing;
