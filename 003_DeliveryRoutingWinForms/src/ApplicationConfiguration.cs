@@ -8,7 +8,7 @@ static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
-        System.Windows.Forms.Application.SetDefaultFont(new System.Drawing.Font("Segoe UI", 9F));
+        //System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+        //System.Windows.Forms.Application.SetDefaultFont(new System.Drawing.Font("Segoe UI", 9F));
     }
 }

@@ -64,7 +64,7 @@ static class Program
         }
     }
 
-    static IHost BuildHost(string[] args)
+    internal static IHost BuildHost(string[] args)
     {
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
         {

@@ -65,7 +65,7 @@ public sealed class MainForm : Form
         Margin = new Padding(3, 0, 0, 0),
     };
     private readonly CheckBox _returnToStartCheck = new() { Text = "Return to start when finished", AutoSize = true, Checked = true };
-    private readonly TextBox _endAddressText = new() { Dock = DockStyle.Fill, PlaceholderText = "Optional final destination", Enabled = false };
+    private readonly TextBox _endAddressText = new() { Dock = DockStyle.Fill, Enabled = false };
     private readonly CheckBox _optimizeCheck = new() { Text = "Optimise stop order", AutoSize = true, Checked = true };
     private readonly CheckBox _trafficCheck = new() { Text = "Use traffic", AutoSize = true, Checked = true };
     private readonly CheckBox _avoidTollsCheck = new() { Text = "Tolls", AutoSize = true };
@@ -241,6 +241,16 @@ public sealed class MainForm : Form
         _copyDirectionsButton.Click += (_, _) => CopyDirections();
 
         _grid.DataError += OnGridDataError;
+        // Mono's grid adds its own item on entering the new row and then loses track of it and
+        // throws, so there the item is added here and the rows rebuilt first.
+        _grid.CellEnter += (_, e) =>
+        {
+            if (Type.GetType("Mono.Runtime") != null && e.RowIndex == _grid.NewRowIndex)
+            {
+                _grid.BindingContext[_deliveries].AddNew();
+                _deliveries.ResetBindings();
+            }
+        };
         _credentials.Changed += OnCredentialsChanged;
     }
 
@@ -273,10 +283,15 @@ public sealed class MainForm : Form
         _unitsCombo.SelectedItem = settings.Units ?? _options.DefaultUnits;
         _markdownCheck.Checked = settings.DirectionsAsMarkdown;
 
+        // The new-row placeholder is off while rows are added: Mono's grid otherwise takes the first
+        // added row for a row the user started and throws.
+        _grid.AllowUserToAddRows = false;
         foreach (Delivery delivery in settings.Deliveries)
         {
             _deliveries.Add(delivery);
         }
+
+        _grid.AllowUserToAddRows = true;
     }
 
     private void SaveSettings()
@@ -996,9 +1011,9 @@ public sealed class MainForm : Form
         return new PrintJob(
             _formatter.Format(result, markdown),
             markdown,
-            title: DirectionsTitle(result),
-            subtitle: summary,
-            defaultFileStem: DirectionsFileStem(result));
+            Title: DirectionsTitle(result),
+            Summary: summary,
+            FileNameStem: DirectionsFileStem(result));
     }
 
     private string DirectionsTitle(RouteResult result)

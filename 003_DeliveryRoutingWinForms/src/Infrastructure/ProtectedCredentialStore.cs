@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using DeliveryRouting.Core.Abstractions;
-using DeliveryRouting.Core.Results;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
