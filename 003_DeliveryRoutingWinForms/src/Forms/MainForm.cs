@@ -824,7 +824,11 @@ public sealed class MainForm : Form
             }
 
             _deliveries.RaiseListChangedEvents = true;
+            // The new-row placeholder is off while the rows are rebuilt: Mono's grid otherwise takes
+            // it for a row the user started and throws.
+            _grid.AllowUserToAddRows = false;
             _deliveries.ResetBindings();
+            _grid.AllowUserToAddRows = true;
             SetStatus($"Imported {imported.Count} deliveries from {Path.GetFileName(dialog.FileName)}.");
         }
         catch (Exception ex) when (ex is RouteValidationException or IOException or UnauthorizedAccessException)
