@@ -12,6 +12,7 @@ namespace DeliveryRouting.Tests.WinForms;
 /// The program's start and its settings file. These use AppPaths' real per-user folder, which the
 /// test command points at a fresh folder, so they share one class and never run side by side.
 /// </summary>
+[Collection("MainWindow")]
 public sealed class MainWindowTests
 {
     [Fact]
