@@ -165,12 +165,8 @@ public sealed class DirectionsFormatter : IDirectionsFormatter
     private static string Indent(string text, string indent) =>
         string.Join(Environment.NewLine + indent, text.Trim().Split(LineBreaks, StringSplitOptions.RemoveEmptyEntries));
 
-    /// <summary>
-    /// A trailing '#' would be read as the heading's closing marks, so such a heading gets an
-    /// explicit closing mark after it.
-    /// </summary>
     private static string Heading(int level, string text) =>
-        new string('#', level) + " " + text + (text.EndsWith('#') ? " #" : string.Empty);
+        new string('#', level) + " " + text;
 
     /// <summary>A quote with a bold label; each line of the text stays its own quoted line.</summary>
     private static string Quote(string label, string text) =>

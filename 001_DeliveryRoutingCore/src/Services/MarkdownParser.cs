@@ -11,11 +11,12 @@ namespace DeliveryRouting.Core.Services;
 public static class MarkdownParser
 {
     /// <summary>
-    /// One to six '#' followed by whitespace, with trailing '#' marks dropped, so "## Stops ##"
-    /// gives level 2 "Stops". "#Stops" without a space is not a heading.
+    /// One to six '#' followed by whitespace, with trailing '#' marks after a space dropped, so
+    /// "## Stops ##" gives level 2 "Stops" and "# C#" keeps "C#". "#Stops" without a space is not
+    /// a heading.
     /// </summary>
     private static readonly Regex HeadingPattern = new(
-        "^(#{1,6})\\s+(.*?)\\s*#*\\s*$",
+        "^(#{1,6})\\s+(.*?)\\s*(?:(?<=\\s)#+)?\\s*$",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>

@@ -70,12 +70,12 @@ public sealed class MapQuestRoutingProvider(
         }
         routeSettings["avoids"] = avoids;
 
-        // Only a future departure is sent. ToLocalTime converts to this machine's time zone. A
+        // Only a future departure is sent, as the clock time in the departure's own offset. A
         // past departure is left out and a warning is added instead.
         if (options.DepartureTime is { } departure && departure > timeProvider.GetUtcNow())
         {
             // MapQuest takes the departure as a local date and time.
-            DateTimeOffset local = departure.ToLocalTime();
+            DateTimeOffset local = departure;
             routeSettings["timeType"] = 2;
             routeSettings["dateType"] = 0;
             routeSettings["date"] = local.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);

@@ -37,7 +37,8 @@ public class MapQuestProviderTests
             StartLocation = new GeoPoint(43, -79),
             ReturnToStart = true,
             Deliveries = [new Delivery { Name = "A", Address = "1 A St" }, new Delivery { Name = "B", Address = "2 B St" }],
-            Options = new RouteOptions { AvoidHighways = true },
+            // The departure is given in Toronto's offset, which this machine need not share.
+            Options = new RouteOptions { AvoidHighways = true, DepartureTime = new DateTimeOffset(2030, 5, 1, 14, 30, 0, TimeSpan.FromHours(-4)) },
         });
 
         var sent = Assert.Single(host.Requests);
@@ -46,6 +47,7 @@ public class MapQuestProviderTests
         Assert.Equal(43, locations[0].GetProperty("latLng").GetProperty("lat").GetDouble());
         Assert.Equal("1 A St", locations[1].GetString());
         Assert.Equal("""["Limited Access"]""", sent.Json.GetProperty("options").GetProperty("avoids").GetRawText());
+        Assert.Equal("05/01/2030 14:30", sent.Json.GetProperty("options").GetProperty("date").GetString() + " " + sent.Json.GetProperty("options").GetProperty("localTime").GetString());
 
         Assert.Equal(new[] { "Start", "B", "A", "Return to start" }, result.Stops.Select(s => s.Label));
         Assert.Equal(new GeoPoint(43.2, -79.2), result.Stops[1].Location);
