@@ -27,11 +27,11 @@ public static class ProvidersServiceCollectionExtensions
         // replacing it with the system clock.
         services.TryAddSingleton(TimeProvider.System);
 
-        AddProviderHttpClient(services, "Google");
-        AddProviderHttpClient(services, "AzureMaps");
+        AddProviderHttpClient(services, GoogleRoutingProvider.HttpClientName);
+        AddProviderHttpClient(services, AzureMapsRoutingProvider.HttpClientName);
         AddProviderHttpClient(services, MapQuestRoutingProvider.HttpClientName);
-        AddProviderHttpClient(services, "Apple");
-        AddProviderHttpClient(services, "AppleToken");
+        AddProviderHttpClient(services, AppleRoutingProvider.HttpClientName);
+        AddProviderHttpClient(services, AppleTokenService.HttpClientName);
 
         services.TryAddSingleton<IAppleTokenService, AppleTokenService>();
 

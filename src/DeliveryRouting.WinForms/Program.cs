@@ -85,7 +85,7 @@ static class Program
                 retainedFileCountLimit: 14,
                 fileSizeLimitBytes: 1_073_741_824L));
 
-        builder.Services.Configure<AppOptions>(builder.Configuration.GetSection("App"));
+        builder.Services.Configure<AppOptions>(builder.Configuration.GetSection(AppOptions.SectionName));
         builder.Services.AddDeliveryRoutingCore();
         builder.Services.AddMapProviders();
 

@@ -24,7 +24,7 @@ public sealed class AzureMapsMapRenderer : IMapRenderer
     {
         ArgumentNullException.ThrowIfNull(model);
 
-        string? key = _credentials.Get("AzureMaps:SubscriptionKey");
+        string? key = _credentials.Get(CredentialNames.AzureMapsKey);
         // A missing key yields an explanatory page instead of an exception.
         if (string.IsNullOrWhiteSpace(key))
         {

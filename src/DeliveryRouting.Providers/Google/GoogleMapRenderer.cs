@@ -14,10 +14,10 @@ public sealed class GoogleMapRenderer(ICredentialStore credentials) : IMapRender
         ArgumentNullException.ThrowIfNull(model);
 
         // Prefers the Maps JavaScript key and falls back to the general key if none is saved.
-        string? key = credentials.Get("Google:MapsJsApiKey");
+        string? key = credentials.Get(CredentialNames.GoogleMapsJsApiKey);
         if (string.IsNullOrWhiteSpace(key))
         {
-            key = credentials.Get("Google:ApiKey");
+            key = credentials.Get(CredentialNames.GoogleApiKey);
         }
         // With neither key saved, a placeholder page is returned instead of a map.
         if (string.IsNullOrWhiteSpace(key))

@@ -19,7 +19,7 @@ public sealed class MapQuestMapRenderer(ICredentialStore credentials) : IMapRend
     {
         ArgumentNullException.ThrowIfNull(model);
 
-        string? key = credentials.Get("MapQuest:ApiKey");
+        string? key = credentials.Get(CredentialNames.MapQuestApiKey);
         // A missing or whitespace-only key renders a placeholder page instead of throwing.
         if (string.IsNullOrWhiteSpace(key))
         {
