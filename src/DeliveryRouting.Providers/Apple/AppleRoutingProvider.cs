@@ -169,7 +169,7 @@ public sealed class AppleRoutingProvider : IRoutingProvider
         var steps = root.Prop("steps");
         var stepPaths = root.Prop("stepPaths");
 
-        var leaderSteps = new List<RouteStep>();
+        var legSteps = new List<RouteStep>();
         var path = new List<GeoPoint>();
 
         foreach (var indexElement in route.Prop("stepIndexes").Items())
@@ -184,7 +184,7 @@ public sealed class AppleRoutingProvider : IRoutingProvider
             var pathIndex = step.Value.Prop("stepPathIndex").AsInt(-1);
             var stepPoints = stepPaths.Item(pathIndex)
                 .Items()
-                .Select(p => (GeoPoint?)p.AsGeoPoint())
+                .Select(p => p.AsGeoPoint())
                 .Where(p => p is not null)
                 .Select(p => p!.Value)
                 .ToList();
@@ -199,7 +199,7 @@ public sealed class AppleRoutingProvider : IRoutingProvider
             // text are shown as "Continue".
             if (!string.IsNullOrWhiteSpace(instructions) || distance > 0)
             {
-                leaderSteps.Add(new RouteStep(
+                legSteps.Add(new RouteStep(
                     Instruction: string.IsNullOrWhiteSpace(instructions) ? "Continue" : instructions,
                     DistanceMeters: distance,
                     Duration: TimeSpan.FromSeconds(step.Value.Prop("durationSeconds").AsDouble()),
@@ -210,15 +210,15 @@ public sealed class AppleRoutingProvider : IRoutingProvider
 
         // Falls back to the first and last path points. Both are null when the path is empty.
         var origin = root.Prop("origin").Prop("coordinate").AsGeoPoint()
-                     ?? (path.Count > 0 ? path[0] : (GeoPoint?)null);
+                     ?? (path.Count > 0 ? path[0] : null);
         var destination = root.Prop("destination").Prop("coordinate").AsGeoPoint()
-                          ?? (path.Count > 0 ? path[^1] : (GeoPoint?)null);
+                          ?? (path.Count > 0 ? path[^1] : null);
 
         // Leg totals come from the route itself, not from summing the kept steps.
         var leg = new SegmentLeg(
             DistanceMeters: route.Prop("distanceMeters").AsDouble(),
             Duration: TimeSpan.FromSeconds(route.Prop("durationSeconds").AsDouble()),
-            Steps: leaderSteps,
+            Steps: legSteps,
             Start: origin,
             End: destination);
 

@@ -37,17 +37,17 @@ public sealed class AzureMapsRoutingProvider : IRoutingProvider
     /// <summary>
     /// Uses the same blank-key test as CreateRequest.
     /// </summary>
-    public bool IsConfigured => !string.IsNullOrWhiteSpace(_credentials.Get("AzureMaps:SubscriptionKey"));
+    public bool IsConfigured => !string.IsNullOrWhiteSpace(_credentials.Get(CredentialNames.AzureMapsKey));
 
     public async Task<GeoPoint> GeocodeAsync(string address, RouteOptions options, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(options);
         var url = GeocodeUrl + "&query=" + Uri.EscapeDataString(address) + "&top=1";
         using var request = CreateRequest(HttpMethod.Get, url, options.Language);
-        using var root = await ProviderHttp.SendAsync(_httpClientFactory.CreateClient(HttpClientName), request, Provider, ReadError, cancellationToken).ConfigureAwait(false);
+        using var document = await ProviderHttp.SendAsync(_httpClientFactory.CreateClient(HttpClientName), request, Provider, ReadError, cancellationToken).ConfigureAwait(false);
         // Only the first match is requested. An empty result yields null and becomes "Address not
         // found."
-        var coordinates = root.RootElement.Prop("features").Item(0).Prop("geometry").Prop("coordinates");
+        var coordinates = document.RootElement.Prop("features").Item(0).Prop("geometry").Prop("coordinates");
         return ToGeoPoint(coordinates) ?? throw new RoutingException("Address not found.", Provider);
     }
 
@@ -62,8 +62,8 @@ public sealed class AzureMapsRoutingProvider : IRoutingProvider
         message.Content = new StringContent(body.ToJsonString(), Encoding.UTF8);
         // Replaces the text/plain type StringContent sets by default.
         message.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/geo+json");
-        using var root = await ProviderHttp.SendAsync(_httpClientFactory.CreateClient(HttpClientName), message, Provider, ReadError, cancellationToken).ConfigureAwait(false);
-        var result = ParseRoute(root.RootElement, stops.Count, request.Options.UseTraffic, warnings);
+        using var document = await ProviderHttp.SendAsync(_httpClientFactory.CreateClient(HttpClientName), message, Provider, ReadError, cancellationToken).ConfigureAwait(false);
+        var result = ParseRoute(document.RootElement, stops.Count, request.Options.UseTraffic, warnings);
         _logger.LogDebug("Azure Maps route: {Legs} legs, {Points} path points", result.Legs.Count, result.Path.Count);
         return result;
     }
@@ -154,13 +154,13 @@ public sealed class AzureMapsRoutingProvider : IRoutingProvider
         {
             // The leg's own path index is used when given, otherwise its position in the legs
             // list.
-            var summaryIndex = leg.Prop("routePathRange").Prop("legIndex").AsInt(legOrder);
+            var legIndex = leg.Prop("routePathRange").Prop("legIndex").AsInt(legOrder);
             // With traffic, a missing traffic duration falls back to the plain duration. If both
             // are missing, the duration is 0.
             var durationSeconds = useTraffic
                 ? leg.Prop("durationTrafficInSeconds").AsDouble(leg.Prop("durationInSeconds").AsDouble(0d))
                 : leg.Prop("durationInSeconds").AsDouble(0d);
-            var path = summaryIndex < legPaths.Count ? legPaths[summaryIndex] : [];
+            var path = legIndex < legPaths.Count ? legPaths[legIndex] : [];
             GeoPoint? start = path.Count > 0 ? path[0] : null;
             GeoPoint? end = path.Count > 0 ? path[^1] : null;
             // Waypoints are keyed by input index, and leg n runs from input n to input n+1.
@@ -170,7 +170,7 @@ public sealed class AzureMapsRoutingProvider : IRoutingProvider
             legs.Add(new SegmentLeg(
                 leg.Prop("distanceInMeters").AsDouble(0d),
                 TimeSpan.FromSeconds(durationSeconds),
-                stepsByLeg.TryGetValue(summaryIndex, out var legSteps) ? legSteps : [],
+                stepsByLeg.TryGetValue(legIndex, out var legSteps) ? legSteps : [],
                 start,
                 end));
             legOrder++;
@@ -230,7 +230,7 @@ public sealed class AzureMapsRoutingProvider : IRoutingProvider
 
     private HttpRequestMessage CreateRequest(HttpMethod method, string url, string language)
     {
-        var key = _credentials.Get("AzureMaps:SubscriptionKey");
+        var key = _credentials.Get(CredentialNames.AzureMapsKey);
         // Checked per request, so both geocoding and routing fail before any call is made when no
         // key is stored.
         if (string.IsNullOrWhiteSpace(key)) throw new ProviderNotConfiguredException(Provider);

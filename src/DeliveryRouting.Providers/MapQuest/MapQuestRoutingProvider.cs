@@ -75,11 +75,10 @@ public sealed class MapQuestRoutingProvider(
         if (options.DepartureTime is { } departure && departure > timeProvider.GetUtcNow())
         {
             // MapQuest takes the departure as a local date and time.
-            DateTimeOffset local = departure;
             routeSettings["timeType"] = 2;
             routeSettings["dateType"] = 0;
-            routeSettings["date"] = local.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
-            routeSettings["localTime"] = local.ToString("HH:mm", CultureInfo.InvariantCulture);
+            routeSettings["date"] = departure.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+            routeSettings["localTime"] = departure.ToString("HH:mm", CultureInfo.InvariantCulture);
         }
         else if (options.DepartureTime is not null)
         {
@@ -176,7 +175,7 @@ public sealed class MapQuestRoutingProvider(
             {
                 ["latLng"] = new JsonObject { ["lat"] = point.Latitude, ["lng"] = point.Longitude },
             }
-            : (JsonNode)JsonValue.Create(stop.Address)!;
+            : JsonValue.Create(stop.Address)!;
 
     /// <summary>
     /// MapQuest answers HTTP 200 for most failures, so the status code inside the body is authoritative.
@@ -212,7 +211,7 @@ public sealed class MapQuestRoutingProvider(
 
     private string RequireKey()
     {
-        string? key = credentials.Get("MapQuest:ApiKey");
+        string? key = credentials.Get(CredentialNames.MapQuestApiKey);
         // A whitespace-only key counts as missing. Otherwise the key is trimmed before use.
         return string.IsNullOrWhiteSpace(key)
             ? throw new ProviderNotConfiguredException(Provider)
@@ -221,11 +220,11 @@ public sealed class MapQuestRoutingProvider(
 
     public MapProvider Provider => MapProvider.MapQuest;
 
-    public string DisplayName => HttpClientName;
+    public string DisplayName => "MapQuest";
 
     public ProviderCapabilities Capabilities => DefaultCapabilities;
 
-    public bool IsConfigured => !string.IsNullOrWhiteSpace(credentials.Get("MapQuest:ApiKey"));
+    public bool IsConfigured => !string.IsNullOrWhiteSpace(credentials.Get(CredentialNames.MapQuestApiKey));
 
     public async Task<GeoPoint> GeocodeAsync(string address, RouteOptions options, CancellationToken cancellationToken)
     {
