@@ -182,7 +182,7 @@ public sealed class MainForm : Form
         RestoreSettings();
         _loading = false;
         UpdateProviderStatus();
-        await ShowEmptyMapAsync();
+        await RefreshMapAsync();
     }
 
     // Auto-open the API Keys window once the main window is on screen, if the chosen
@@ -333,7 +333,7 @@ public sealed class MainForm : Form
             SetStatus("Map provider changed — click Calculate Route to plan with the new provider.");
         }
 
-        await ShowEmptyMapAsync();
+        await RefreshMapAsync();
     }
 
     /// <summary>
@@ -573,9 +573,9 @@ public sealed class MainForm : Form
         _savePdfMenuItem.Enabled = false;
     }
 
-    private async System.Threading.Tasks.Task ShowEmptyMapAsync()
+    private async System.Threading.Tasks.Task RefreshMapAsync()
     {
-        // Despite the name, redraws the last route when it belongs to the selected provider, and
+        // Redraws the last route when it belongs to the selected provider, and
         // shows an empty map otherwise.
         MapViewModel model = _lastResult is not null && _lastResult.Provider == SelectedProvider
             ? MapViewModel.FromResult(_lastResult, _options.DefaultCenter)
@@ -585,8 +585,7 @@ public sealed class MainForm : Form
 
     private async System.Threading.Tasks.Task ShowRouteMapAsync(RouteResult result)
     {
-        MapViewModel model = MapViewModel.FromResult(result, _options.DefaultCenter);
-        await RenderMapAsync(result.Provider, model);
+        await RenderMapAsync(result.Provider, MapViewModel.FromResult(result, _options.DefaultCenter));
     }
 
     private async System.Threading.Tasks.Task RenderMapAsync(MapProvider provider, MapViewModel model)
@@ -705,7 +704,7 @@ public sealed class MainForm : Form
         {
             UpdateProviderStatus();
             // Not awaited. RenderMapAsync reports the errors it catches in the status bar.
-            _ = ShowEmptyMapAsync();
+            _ = RefreshMapAsync();
         }
     }
 
@@ -885,7 +884,7 @@ public sealed class MainForm : Form
                 : "Text files (*.txt)|*.txt|Markdown files (*.md)|*.md",
             DefaultExt = defaultExtension,
             AddExtension = true,
-            FileName = $"directions-{_lastResult.CalculatedAt:yyyyMMdd-HHmm}.{defaultExtension}",
+            FileName = $"{DirectionsFileStem(_lastResult)}.{defaultExtension}",
         };
         if (dialog.ShowDialog(this) != DialogResult.OK)
         {
@@ -981,9 +980,8 @@ public sealed class MainForm : Form
         // "explorer.exe /select," must take the path with no space after the comma.
         try
         {
-            const string exe = "explorer.exe";
             // The path is quoted so folders with spaces reach Explorer as one argument.
-            ProcessStartInfo startInfo = new(exe, "/select,\"" + path + "\"") { UseShellExecute = true };
+            ProcessStartInfo startInfo = new("explorer.exe", "/select,\"" + path + "\"") { UseShellExecute = true };
             // The process handle is released at once. Explorer is not waited for.
             Process.Start(startInfo)?.Dispose();
         }

@@ -174,15 +174,15 @@ public sealed class DirectionsPrintDocument : PrintDocument
         // _pageIndex has not been advanced yet, so this is the 1-based number of the page being
         // drawn.
         string number = $"Page {_pageIndex + 1} of {total}";
-        float rule = bounds.Bottom - _footerFont.GetHeight(graphics);
+        float textTop = bounds.Bottom - _footerFont.GetHeight(graphics);
         SizeF numberSize = graphics.MeasureString(number, _footerFont, PointF.Empty, MeasureFormat);
         using Pen pen = new(Color.Silver);
-        graphics.DrawLine(pen, bounds.Left, rule - _footerFont.GetHeight(graphics) / 3f,
-            bounds.Right, rule - _footerFont.GetHeight(graphics) / 3f);
+        graphics.DrawLine(pen, bounds.Left, textTop - _footerFont.GetHeight(graphics) / 3f,
+            bounds.Right, textTop - _footerFont.GetHeight(graphics) / 3f);
         graphics.DrawString(Shorten(graphics, _title, _footerFont, bounds.Width - numberSize.Width - 20f),
-            _footerFont, Brushes.DimGray, bounds.Left, rule, MeasureFormat);
+            _footerFont, Brushes.DimGray, bounds.Left, textTop, MeasureFormat);
         graphics.DrawString(number, _footerFont, Brushes.DimGray,
-            bounds.Right - numberSize.Width, rule, MeasureFormat);
+            bounds.Right - numberSize.Width, textTop, MeasureFormat);
     }
 
     private List<LayoutItem> LayoutPlainText(Graphics graphics, float width)
@@ -321,7 +321,7 @@ public sealed class DirectionsPrintDocument : PrintDocument
     {
         // The header fixes the column count. Every row must have at least that many cells.
         int columns = table.Header.Count;
-        float spacer = Measure(graphics, "n", _bodyFont);
+        float cellPadding = Measure(graphics, "n", _bodyFont);
         Font boldBody = StyledFont(_bodyFont, MarkdownStyle.Bold);
         float[] natural = new float[columns];
         float[] floors = new float[columns];
@@ -337,16 +337,16 @@ public sealed class DirectionsPrintDocument : PrintDocument
             // Spare the GDI+ side-bearing error at the single-word floor, and keep even the
             // floor within an even share of the page so a single long word (a URL) wraps
             // inside a column rather than starving its neighbours.
-            natural[c] += spacer * 2f;
-            floors[c] = Math.Min(floors[c] + spacer * 2f, width / columns);
+            natural[c] += cellPadding * 2f;
+            floors[c] = Math.Min(floors[c] + cellPadding * 2f, width / columns);
         }
         float[] widths = FitColumns(natural, floors, width);
         TableRowItem header = BuildRow(graphics, table.Header, table.Alignments, widths, boldBody,
-            spacer, isHeader: true, null);
+            cellPadding, isHeader: true, null);
         List<LayoutItem> items = [header];
         foreach (var cells in table.Rows)
         {
-            items.Add(BuildRow(graphics, cells, table.Alignments, widths, _bodyFont, spacer,
+            items.Add(BuildRow(graphics, cells, table.Alignments, widths, _bodyFont, cellPadding,
                 isHeader: false, header));
         }
         // Keep the column-label row with the first data row; later pages of the table
@@ -403,9 +403,9 @@ public sealed class DirectionsPrintDocument : PrintDocument
             height = Math.Max(height, lines.Sum(l => l.Height));
         }
         // Vertical padding is 0.6 of the horizontal padding and is added above and below.
-        float cellPadding = padding * 0.6f;
-        return new TableRowItem(wrapped, widths, alignments, padding, cellPadding,
-            height + cellPadding * 2f, isHeader, header);
+        float verticalPadding = padding * 0.6f;
+        return new TableRowItem(wrapped, widths, alignments, padding, verticalPadding,
+            height + verticalPadding * 2f, isHeader, header);
     }
 
     /// <summary>
