@@ -24,7 +24,7 @@ public sealed record MapViewModel(
         var markers = new List<MapMarker>();
         // Counts only deliveries that have a location, because stops without one are skipped
         // before numbering. Pin numbers therefore stay consecutive.
-        var delivery = 0;
+        var deliveryNumber = 0;
         foreach (var stop in result.Stops)
         {
             if (stop.Location is not GeoPoint point) continue;
@@ -32,7 +32,7 @@ public sealed record MapViewModel(
             {
                 StopKind.Start => "S",
                 StopKind.End => "E",
-                _ => (++delivery).ToString(CultureInfo.InvariantCulture),
+                _ => (++deliveryNumber).ToString(CultureInfo.InvariantCulture),
             };
             // On a closed tour the end sits where the first pin already is, so a second pin would
             // be drawn on top of it.

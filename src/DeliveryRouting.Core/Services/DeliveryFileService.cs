@@ -22,12 +22,12 @@ public sealed class DeliveryFileService : IDeliveryFileService
         // An empty file has no header, so it is refused like a header without Address.
         var header = rows.Count > 0 ? rows[0].Fields : [];
         int Column(string name) => header.FindIndex(h => string.Equals(h.Trim(), name, StringComparison.OrdinalIgnoreCase));
-        var name = Column("Name");
-        var address = Column("Address");
-        var notes = Column("Notes");
-        var latitude = Column("Latitude");
-        var longitude = Column("Longitude");
-        if (address < 0)
+        var nameColumn = Column("Name");
+        var addressColumn = Column("Address");
+        var notesColumn = Column("Notes");
+        var latitudeColumn = Column("Latitude");
+        var longitudeColumn = Column("Longitude");
+        if (addressColumn < 0)
         {
             throw new RouteValidationException(
                 "Line " + (rows.Count > 0 ? rows[0].Line : 1) + ": the header has no Address column. " +
@@ -41,11 +41,11 @@ public sealed class DeliveryFileService : IDeliveryFileService
             string Field(int index) => index >= 0 && index < fields.Count ? fields[index].Trim() : string.Empty;
             var delivery = new Delivery
             {
-                Name = Field(name),
-                Address = Field(address),
-                Notes = Field(notes) is { Length: > 0 } text ? text : null,
-                Latitude = ParseCoordinate(Field(latitude), "Latitude", line),
-                Longitude = ParseCoordinate(Field(longitude), "Longitude", line),
+                Name = Field(nameColumn),
+                Address = Field(addressColumn),
+                Notes = Field(notesColumn) is { Length: > 0 } text ? text : null,
+                Latitude = ParseCoordinate(Field(latitudeColumn), "Latitude", line),
+                Longitude = ParseCoordinate(Field(longitudeColumn), "Longitude", line),
             };
             if (delivery.Address.Length == 0 && delivery.Location is null)
             {

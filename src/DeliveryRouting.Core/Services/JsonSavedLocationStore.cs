@@ -49,9 +49,9 @@ public sealed class JsonSavedLocationStore : ISavedLocationStore
         {
             var locations = Load();
             // An existing Id is replaced in place, and a new Id is appended.
-            var existing = locations.FindIndex(l => l.Id == location.Id);
+            var existingIndex = locations.FindIndex(l => l.Id == location.Id);
             var copy = location.Clone();
-            if (existing >= 0) locations[existing] = copy;
+            if (existingIndex >= 0) locations[existingIndex] = copy;
             else locations.Add(copy);
 
             // Names must be unique ignoring case and surrounding spaces, so " Depot" clashes with

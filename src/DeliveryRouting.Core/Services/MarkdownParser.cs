@@ -140,7 +140,7 @@ public static class MarkdownParser
                 var rawMarker = listItem.Groups[1].Value;
                 // Bullet markers become "•", and numbered markers such as "3." are kept as
                 // written.
-                var marker = rawMarker is "-" or "*" or "+" ? "•" : listItem.Groups[1].Value;
+                var marker = rawMarker is "-" or "*" or "+" ? "•" : rawMarker;
                 blocks.Add(new MarkdownListItem(marker, ParseInline(listItem.Groups[2].Value.Trim())));
                 continue;
             }
